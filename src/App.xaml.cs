@@ -29,6 +29,11 @@ public partial class App : Application
         // unparseable value leaves Forced unset.
         if (i >= 0 && i + 1 < args.Length && Enum.TryParse(args[i + 1], true, out AppTheme t))
             Palette.Forced = t;
+        // "--snapshot" takes the folder the screenshots walk writes to; "--quick" skips the slow rules.
+        int snap = Array.IndexOf(args, "--snapshot");
+        if (snap >= 0 && snap + 1 < args.Length)
+            SnapshotDir = args[snap + 1];
+        QuickSnapshot = args.Contains("--quick");
         // Only the exact strings "Light" and "Dark" pick a theme. Anything else follows the
         // system.
         Palette.Chosen = Core.Tuneups.MaintenanceSettings.Load().Theme switch

@@ -65,7 +65,7 @@ public partial class MainWindow : Window
         {
             // Copied to a list first, because removing from _rules while enumerating the Where
             // query would modify the collection it reads.
-            var advanced = _rules.Where(r => r.Tier == Tier.Ask).ToList();
+            var advanced = _rules.Where(r => r.Tier == Tier.AskFirst).ToList();
             foreach (var rule in advanced)
             {
                 _rules.Remove(rule);

@@ -80,7 +80,7 @@ public partial class MainWindow : Window
         await ScanAsync();
         if (App.SnapshotDir is { } dir)
         {
-            await SaveSnapshots(dir);
+            await RunCheck(dir);
         }
     }
 

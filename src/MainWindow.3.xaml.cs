@@ -214,7 +214,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task RefreshMemoryAsync()
+    private async Task RefreshMemory()
     {
         // A refresh already in flight makes later calls return at once, so overlapping timer ticks
         // never run two snapshots together.

@@ -35,10 +35,10 @@ public partial class MainWindow : Window
                  Func<Task> run, bool countsTotal, double? priority = null, bool hideAllowed = false)
             => list.Add(new Recommendation
             {
-                Key = key, Section = section, Title = title, Description = description, Why = why,
-                Bytes = bytes, BytesText = bytes > 0 ? Format.Bytes(bytes) : "",
-                TagText = tagText, Tag = tag, ActionText = action, Action = run,
-                CountsTowardTotal = countsTotal, Priority = priority ?? Math.Max(bytes, (int)tag * 1000),
+                Key = key, Section = section, SectionOrder = Order(section), Title = title, Why = description, After = why,
+                Bytes = bytes,
+                PillText = tagText, PillStatus = tag, ActionText = action, Act = run,
+                CountsTowardTotal = countsTotal, Rank = priority ?? Math.Max(bytes, (int)tag * 1000),
                 CanHide = hideAllowed || key.StartsWith("health."),
                 Hidden = hidden.Contains(key)
             });
@@ -110,7 +110,7 @@ public partial class MainWindow : Window
                     $"{Format.Bytes(cloudBytes)} of cloud files unchanged for {CloudAgeDays}+ days are also stored on this PC.",
                     "Afterwards: they stay in the cloud and in File Explorer and download again when opened (internet needed).",
                     cloudBytes, "Side effect", HealthStatus.Attention, "Open Cloud files",
-                    () => Jump(tabCloud), false, hideAllowed: true);
+                    () => Jump(CloudTab), false, hideAllowed: true);
 
             var withBuildOutput = _cloud.Folders.Where(f => f.BuildOutputBytes > 0).ToList();
             long buildBytes = withBuildOutput.Sum(f => f.BuildOutputBytes);
@@ -175,7 +175,7 @@ public partial class MainWindow : Window
                     (envFixable > 0 ? $"{envFixable} entr{(envFixable == 1 ? "y points" : "ies point")} to missing folders" : "") +
                     (envFixable > 0 && envRepeats > 0 ? "; " : "") + (envRepeats > 0 ? $"{envRepeats} repeated" : "") + ".",
                     "Nothing that works today changes; each change can be undone.",
-                    0, "Safe", HealthStatus.Safe, "Review…", () => AddTuneupBackup("Environment"), true,
+                    0, "Safe", HealthStatus.Safe, "Review…", () => Jump(TuneupsTab), true,
                     hideAllowed: true, priority: envFixable * 10 + envRepeats);
 
             // A priority of 100 plus the size in gigabytes keeps these items near each other,
@@ -187,7 +187,7 @@ public partial class MainWindow : Window
                     "A program that needs it later offers to install it again.",
                     r.Bytes, r.Unsupported ? "No longer updated" : "Unused",
                     r.Unsupported ? HealthStatus.Attention : HealthStatus.Tip,
-                    "Uninstall…", () => Pages.RuntimesPage.UninstallUnused(r), true, hideAllowed: true, priority: 100 + r.Bytes / 1e9);
+                    "Uninstall…", () => RemoveRuntime(r), true, hideAllowed: true, priority: 100 + r.Bytes / 1e9);
 
             // Offered only when automatic maintenance is off, Pro is unlocked, and this process
             // runs from the installed copy.
@@ -196,7 +196,7 @@ public partial class MainWindow : Window
                     "Cleans only the Safe categories once a week and warns you when a drive is nearly full.",
                     "A scheduled task, visible in Startup. Turn it off any time.",
                     0, "Optional", HealthStatus.Tip, "Open Tune-ups",
-                    () => { tabAutomation_Click(this, new RoutedEventArgs()); return Task.CompletedTask; }, false, priority: 1, hideAllowed: true);
+                    () => Jump(TuneupsTab), false, priority: 1, hideAllowed: true);
         }
 
         // --- The PC's health -------------------------------------------------
@@ -204,7 +204,7 @@ public partial class MainWindow : Window
             foreach (var h in _health.Items.Where(h => h.Status >= HealthStatus.Attention))
                 Add("health." + h.Area + "." + Regex.Replace(h.Title, @"[\d,.]+", "#"),
                     Healthy, h.Title, h.Summary, h.Detail.Length > 0 ? h.Detail : null,
-                    0, h.StatusText, h.Status, h.ActionText ?? "", h.Action is null ? null : () => { HealthAction(h); return Task.CompletedTask; }, false, hideAllowed: true, priority: (int)h.Status * 1000);
+                    0, h.StatusText, h.Status, h.ActionText ?? "", h.Action is null ? null : () => OpenHealthAction(h), false, hideAllowed: true, priority: (int)h.Status * 1000);
 
         // --- Tidy up ---------------------------------------------------------
         if (_startupLoaded)
@@ -214,7 +214,7 @@ public partial class MainWindow : Window
                 Add("tidy.startup", Tidy, $"Remove {gone.Count} start-up entr{(gone.Count == 1 ? "y" : "ies")} for programs that are gone",
                     ListOf(gone.Select(i => i.Name), 4),
                     "Nothing you'd notice: they point at programs that no longer exist. Each can be put back.",
-                    0, "Safe", HealthStatus.Safe, "Open Startup", () => { StartupPage_Open(); return Task.CompletedTask; }, false, priority: gone.Count, hideAllowed: true);
+                    0, "Safe", HealthStatus.Safe, "Open Startup", () => Jump(StartupTab), false, priority: gone.Count, hideAllowed: true);
         }
 
         // The list is replaced as a whole, so a rebuild drops every recommendation whose condition
@@ -259,8 +259,8 @@ public partial class MainWindow : Window
         if ((sender as FrameworkElement)?.DataContext is not Recommendation r) return;
         // Recommendations without an action fall back to navigation keyed by their id. An unknown
         // key does nothing.
-        if (r.Action is not null) await r.Action();
-        else if (r.Key == "space.cloud") await Jump(tabCloud);
+        if (r.Act is not null) await r.Act();
+        else if (r.Key == "space.cloud") await Jump(CloudTab);
         else if (r.Key == "space.oldbuilds") await JumpToRule("dev.buildoutputs");
         else if (r.Key == "tidy.bloat") await ShowBloat();
         else if (r.Key == "space.unused") await ShowUnusedPrograms();

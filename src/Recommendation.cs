@@ -32,6 +32,9 @@ public sealed class Recommendation : Observable
 
     public Func<Task> Act { get; init; }
 
+    /// <summary>Whether the row offers its Hide button.</summary>
+    public bool CanHide { get; init; }
+
     /// <summary>True when finishing this removes the thing the row is about.</summary>
     public bool RemovesWhenDone { get; init; }
 
