@@ -102,7 +102,7 @@ public partial class MainWindow : Window
             // The footprint is taken before uninstalling because the leftover search compares
             // against what the program had installed, which is gone afterwards.
             var footprint = await Task.Run(() => ProgramFootprint.Capture(program));
-            result = await Task.Run(() => Uninstaller.Uninstall(program, footprint, progress, token));
+            result = await Task.Run(() => Uninstaller.Run(program, false, progress, token, false));
 
             // The uninstall is recorded only when the uninstaller reports removal; a cancelled or
             // declined run leaves the journal untouched.
@@ -113,7 +113,7 @@ public partial class MainWindow : Window
             {
                 if (Pro.Current.IsUnlocked) _state.OverlayText = "Looking for leftovers…";
                 leftovers = Pro.Current.IsUnlocked
-                    ? await Task.Run(() => LeftoverFinder.Find(program, footprint))
+                    ? await Task.Run(() => LeftoverScanner.Scan(footprint))
                     : new List<Leftover>();
             }
         }
@@ -168,7 +168,7 @@ public partial class MainWindow : Window
         }
         else if (new LeftoversWindow(program.Name, leftovers) { Owner = this }.ShowDialog() == true)
         {
-            var handled = await Task.Run(() => LeftoverFinder.Remove(leftovers));
+            var handled = await Task.Run(() => LeftoverScanner.Remove(leftovers, "uninstall"));
             RecordLeftovers(leftovers, [program]);
 
             foreach (var line in handled)

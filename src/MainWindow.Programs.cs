@@ -75,51 +75,6 @@ public partial class MainWindow
         finally { _programsBusy = false; }
     }
 
-    private async void ProgramUninstall_Click(object sender, RoutedEventArgs e)
-    {
-        if (sender is not FrameworkElement { DataContext: InstalledProgram p }) return;
-        if (MessageBox.Show(this,
-                $"Remove {p.Name}?\n\nWindows asks the program itself to uninstall (the same as Apps & features -> Uninstall). Apps made by Microsoft can't be removed.",
-                "Uninstall", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK) return;
-
-        _programs.StatusText = $"Removing {p.Name}…";
-        // Uninstall runs off the UI thread because it may wait on the program's own uninstaller to
-        // start.
-        var result = await Task.Run(() => ProgramRemover.Uninstall(p));
-        switch (result)
-        {
-            case UninstallResult.Started:
-                _programs.StatusText = $"{p.Name} is uninstalling. Follow the program's own window; click Refresh here when it's done.";
-                break;
-            case UninstallResult.Blocked:
-                _programs.StatusText = $"Windows can't remove {p.Name}; it only comes off when the program itself is removed.";
-                break;
-            case UninstallResult.NotFound:
-                _programs.StatusText = $"{p.Name} lists no way to uninstall itself.";
-                break;
-            default:
-                _programs.StatusText = $"Couldn't start the uninstaller for {p.Name}.";
-                break;
-        }
-    }
-
-    private async void ProgramUndo_Click(object sender, RoutedEventArgs e)
-    {
-        if (sender is not FrameworkElement { DataContext: ProgramChange c }) return;
-        _programs.StatusText = $"Restoring {c.Program}… (Windows may ask you to allow this)";
-        var result = await Task.Run(() => ProgramRemover.Undo(c.ArchivePath, c.Program));
-        _programs.StatusText = result == UndoResult.Restored
-            ? $"Restored {c.Program}. Use Add or remove program in Windows Settings to reinstall it."
-            : $"Couldn't restore {c.Program}; the archive is still on your PC.";
-        // The change record is forgotten only on success. On failure it stays listed so the user
-        // can try again.
-        if (result == UndoResult.Restored)
-        {
-            ProgramChange.Forget(c.ArchivePath);
-            _programs.ReloadChanges();
-        }
-    }
-
     // Set up the Recommended list: sections in order, highest rank first.
     private void InitRecommended()
     {

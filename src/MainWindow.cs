@@ -157,7 +157,7 @@ public partial class MainWindow
                 // The footprint has to be taken before the uninstall runs, while the app's files
                 // and registrations still exist; the leftover scan after a successful removal is
                 // built from it.
-                var footprint = await Task.Run(() => Uninstaller.Footprint(p));
+                var footprint = await Task.Run(() => ProgramFootprint.Capture(p));
                 var result = await Task.Run(() => Uninstaller.Run(p, quiet, progress, token, deprovision));
                 _state.AppendLog($"{DateTime.Now:HH:mm:ss}  Bloatware: {result.Message}");
                 if (result.Removed)
