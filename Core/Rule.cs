@@ -55,6 +55,8 @@ public sealed class Rule : Observable
     public int SelectedCount => Items.Count(i => i.IsSelected);
     public long SelectedBytes => Items.Where(i => i.IsSelected).Sum(i => i.CountedBytes);
     public long TotalBytes => Items.Sum(i => i.CountedBytes);
+    /// <summary>The rule's size in the list; "varies" when no item's size can be known ahead.</summary>
+    public string SizeText => Items.Count > 0 && Items.All(i => i.SizeUnknown) ? "varies" : Format.Bytes(TotalBytes);
 
     internal void ItemSelectionChanged()
     {
@@ -68,6 +70,7 @@ public sealed class Rule : Observable
         Items = items;
         Raise(nameof(Items));
         Raise(nameof(TotalBytes));
+        Raise(nameof(SizeText));
         RaiseSelection();
     }
 

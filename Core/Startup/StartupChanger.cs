@@ -64,7 +64,11 @@ public static class StartupChanger
         return record.Kind switch
         {
             var kind when kind.StartsWith("startup.") => UndoStartup(record),
-            // The other parts' kinds are handed over here, each to its own Undo(record).
+            var kind when kind.StartsWith("programs.") => Programs.Uninstaller.Undo(record),
+            "tuneups.env" => Tuneups.EnvironmentRepair.Undo(record),
+            "tuneups.driver" => Tuneups.DriverStore.Undo(record),
+            "cloud.freeup" => Cloud.CloudFiles.Undo(record),
+            "cloud.gdrivelimit" => Cloud.GoogleDrive.Undo(record),
             _ => Unknown(record),
         };
     }
