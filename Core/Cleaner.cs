@@ -209,26 +209,10 @@ public static class Cleaner
         }
     }
 
-    /// <summary>Runs a Windows tool hidden and waits for it; its exit code and what it printed.</summary>
-    internal static (int Code, string Output) RunTool(string exe, params string[] args)
-    {
-        var start = new ProcessStartInfo(exe)
-        {
-            UseShellExecute = false, CreateNoWindow = true,
-            RedirectStandardOutput = true, RedirectStandardError = true,
-        };
-        foreach (var a in args) start.ArgumentList.Add(a);
-        using var process = Process.Start(start)!;
-        var error = process.StandardError.ReadToEndAsync();
-        var output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return (process.ExitCode, (output + error.Result).Trim());
-    }
-
     /// <summary>Runs a Windows tool and throws with its last line when it fails.</summary>
     private static void Require(string exe, params string[] args)
     {
-        var (code, output) = RunTool(exe, args);
+        var (code, output) = Tool.Run(exe, args);
         if (code != 0)
             throw new InvalidOperationException($"{exe} ended with code {code}: {output.Split('\n')[^1].Trim()}");
     }

@@ -127,17 +127,9 @@ public static class StartupScanner
     /// <summary>Runs schtasks and returns what it printed; throws with its error when it fails.</summary>
     internal static string Schtasks(params string[] args)
     {
-        var start = new ProcessStartInfo("schtasks.exe")
-        {
-            UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true,
-        };
-        foreach (var arg in args) start.ArgumentList.Add(arg);
-        using var process = Process.Start(start)!;
-        var error = process.StandardError.ReadToEndAsync();
-        var output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        if (process.ExitCode != 0)
-            throw new InvalidOperationException(error.Result.Replace("ERROR:", "").Trim());
+        var (code, output) = Tool.Run("schtasks.exe", args);
+        if (code != 0)
+            throw new InvalidOperationException(output.Replace("ERROR:", "").Trim());
         return output;
     }
 

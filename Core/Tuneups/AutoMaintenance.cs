@@ -63,7 +63,7 @@ public static class AutoMaintenance
     /// <summary>The weekly task exists and is enabled.</summary>
     public static bool IsEnabled()
     {
-        var (code, xml) = Cleaner.RunTool("schtasks.exe", "/Query", "/TN", TaskPath, "/XML");
+        var (code, xml) = Tool.Run("schtasks.exe", "/Query", "/TN", TaskPath, "/XML");
         // The XML is the same in every language; a task is enabled unless its settings say not.
         return code == 0 && !xml.Contains("<Enabled>false</Enabled>");
     }
@@ -73,7 +73,7 @@ public static class AutoMaintenance
     public static string Enable(string? exePath, DayOfWeek day, int hour, bool weekly, string taskPath)
     {
         if (exePath == null) return "Couldn't turn on weekly maintenance: Prunable's program file wasn't found.";
-        var (code, output) = Cleaner.RunTool("schtasks.exe", [.. CreateArgs(exePath, day, hour, weekly, taskPath)]);
+        var (code, output) = Tool.Run("schtasks.exe", [.. CreateArgs(exePath, day, hour, weekly, taskPath)]);
         return code == 0
             ? $"Turned on weekly maintenance: every {(weekly ? day.ToString() : "day")} at {hour:00}:00."
             : "Couldn't turn on weekly maintenance: " + output;
@@ -89,7 +89,7 @@ public static class AutoMaintenance
     /// <summary>Deletes the task. Returns the sentence the window shows.</summary>
     public static string Disable(string taskPath)
     {
-        var (code, output) = Cleaner.RunTool("schtasks.exe", "/Delete", "/TN", taskPath, "/F");
+        var (code, output) = Tool.Run("schtasks.exe", "/Delete", "/TN", taskPath, "/F");
         return code == 0 ? "Turned off weekly maintenance." : "Couldn't turn off weekly maintenance: " + output;
     }
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Globalization;
 using System.Management;
 using DiskCleaner.Core.Startup;
@@ -197,18 +196,8 @@ public static class DriverStore
             RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint,
         }).Sum(f => f.Length);
 
-    private static (int Code, string Output) Pnputil(params string[] args)
-    {
-        var info = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "pnputil.exe"))
-        {
-            UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true,
-        };
-        foreach (var arg in args) info.ArgumentList.Add(arg);
-        using var process = Process.Start(info)!;
-        var output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return (process.ExitCode, output);
-    }
+    private static (int Code, string Output) Pnputil(params string[] args) =>
+        Tool.Run(Path.Combine(Environment.SystemDirectory, "pnputil.exe"), args);
 
     /// <summary>The packages devices use now (their current drivers' INF names).</summary>
     private static HashSet<string> DriversInUse()
