@@ -32,15 +32,11 @@ public static class GoogleDrive
         var path = key.GetValue("ContentCachePath") is string custom && custom.Length > 0
             ? Environment.ExpandEnvironmentVariables(custom)
             : Path.Combine(Env.Local, "Google", "DriveFS");
-        var cache = new DirectoryInfo(path);
         return new GoogleDriveInfo
         {
             LimitKb = ReadLimit(key),
             CachePath = path,
-            CacheBytes = cache.Exists
-                ? cache.EnumerateFiles("*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
-                    .Sum(f => f.Length)
-                : 0,
+            CacheBytes = Tree.Measure(path, default).Bytes,
         };
     }
 

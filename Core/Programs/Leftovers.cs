@@ -99,7 +99,7 @@ public static class LeftoverScanner
         void AddFolder(string path, LeftoverEvidence evidence, string reason)
         {
             if (Directory.Exists(path) && !seen.Contains(path))
-                Add(Folder, path, evidence, reason, evidence == Information ? 0 : ProgramScanner.FolderBytes(path, default));
+                Add(Folder, path, evidence, reason, evidence == Information ? 0 : Tree.Measure(path, default).Bytes);
         }
 
         if (footprint.InstallLocation is { } install)

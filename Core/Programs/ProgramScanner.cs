@@ -26,10 +26,6 @@ public static class ProgramScanner
                 Publisher = $_.Publisher; Location = $_.InstallLocation; NonRemovable = [bool]$_.NonRemovable; Kind = "$($_.SignatureKind)" } })
         """;
 
-    // Hidden files count; links to other folders are not followed.
-    private static readonly EnumerationOptions AllFiles = new()
-        { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint };
-
     public static List<InstalledProgram> Scan(IProgress<string>? progress)
     {
         progress?.Report("Reading the list of installed programs…");
@@ -142,7 +138,7 @@ public static class ProgramScanner
         {
             token.ThrowIfCancellationRequested();
             var folder = p.InstallLocation;
-            var bytes = folder != null && !IsSharedPlace(folder) && Directory.Exists(folder) ? FolderBytes(folder, token) : 0;
+            var bytes = folder != null && !IsSharedPlace(folder) && Directory.Exists(folder) ? Tree.Measure(folder, token).Bytes : 0;
             onSize(p, bytes > 0 ? bytes : p.EstimatedBytes);
         }
     }
@@ -152,21 +148,6 @@ public static class ProgramScanner
         program.InstallLocation is { } folder && !IsSharedPlace(folder)
             ? startupItems.Where(s => s.ProgramPath != null && IsInside(s.ProgramPath, folder)).ToList()
             : [];
-
-    internal static long FolderBytes(string folder, CancellationToken token)
-    {
-        long total = 0;
-        try
-        {
-            foreach (var file in new DirectoryInfo(folder).EnumerateFiles("*", AllFiles))
-            {
-                token.ThrowIfCancellationRequested();
-                total += file.Length;
-            }
-        }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { } // what could be read
-        return total;
-    }
 
     internal static bool IsInside(string path, string folder)
     {

@@ -55,7 +55,7 @@ public static class DotNetRuntimes
             .Where(Directory.Exists).SelectMany(Directory.EnumerateDirectories);
         foreach (var dir in versions)
             if (MajorOf(Path.GetFileName(dir)) is { } major)
-                bytes[major] = bytes.GetValueOrDefault(major) + DriverStore.FolderBytes(dir);
+                bytes[major] = bytes.GetValueOrDefault(major) + Tree.Measure(dir, token).Bytes;
 
         var users = new Dictionary<int, SortedSet<string>>();
         var folders = new Dictionary<string, HashSet<int>>(StringComparer.OrdinalIgnoreCase);

@@ -71,7 +71,7 @@ public static class DriverStore
         foreach (var package in packages)
         {
             token.ThrowIfCancellationRequested();
-            package.Bytes = StoreFolder(package) is { } dir ? FolderBytes(dir) : 0;
+            package.Bytes = StoreFolder(package) is { } dir ? Tree.Measure(dir, token).Bytes : 0;
         }
         return packages;
     }
@@ -188,13 +188,6 @@ public static class DriverStore
         ChangeJournal.MarkUndone(record);
         return $"Undone: the driver {original} is back in the driver store.";
     }
-
-    /// <summary>The bytes of every file under dir, links not followed.</summary>
-    internal static long FolderBytes(string dir) =>
-        new DirectoryInfo(dir).EnumerateFiles("*", new System.IO.EnumerationOptions
-        {
-            RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint,
-        }).Sum(f => f.Length);
 
     private static (int Code, string Output) Pnputil(params string[] args) =>
         Tool.Run(Path.Combine(Environment.SystemDirectory, "pnputil.exe"), args);
