@@ -7,7 +7,8 @@ public sealed class Rule : Observable
     /// <summary>One of RuleCatalog.Categories.</summary>
     public string Category { get; init; } = "";
     public int CategoryIndex => Array.IndexOf(RuleCatalog.Names, Category);
-    /// <summary>Cleaned in this order: the jobs Windows does itself last, DISM the very last.</summary>
+    /// <summary>Cleaned in this order: the Recycle Bin first, before anything is moved into it,
+    /// the other jobs Windows does itself last, DISM the very last.</summary>
     public int CleanOrder { get; init; }
     public Tier Tier { get; init; }
     public string Title { get; init; } = "";

@@ -68,7 +68,7 @@ public static class RuleCatalog
                 c => c.Roots.Select(root => Cleaner.RecycleBinSize(root) is var bytes and > 0
                     ? new CleanupItem { Label = "Recycle Bin on " + root.TrimEnd('\\'), Bytes = bytes, Targets = { T(root, TargetKind.RecycleBin) } }
                     : null).OfType<CleanupItem>(),
-                order: 1),
+                order: -1),
             R("win.dism", 0, Tier.SideEffect, "Windows component cleanup",
                 "Older versions of Windows components that updates have replaced.",
                 "Updates installed so far can no longer be uninstalled. The cleanup takes 5 to 15 minutes.",
@@ -87,7 +87,7 @@ public static class RuleCatalog
                 "The build output of your projects (target, bin, obj and build folders), which the next build makes again.",
                 "The next build of each project takes longer, as it starts from scratch.",
                 c => ProjectItems(Outputs(c), c.Token), heavy: true),
-            R("dev.rusttrim", 2, Tier.AskFirst, "Rust build trimming",
+            R("dev.rusttrim", 2, Tier.SideEffect, "Rust build trimming",
                 "The incremental compilation caches inside your Rust projects' target folders.",
                 "The next build of each Rust project is slower once; what you built stays.",
                 c => RustItems(Outputs(c), c.Token), heavy: true),
