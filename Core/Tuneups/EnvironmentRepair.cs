@@ -74,7 +74,7 @@ public static class EnvironmentRepair
                 kind = EnvIssueKind.Repeated;
                 why = "repeats an earlier entry";
             }
-            else if (!Directory.Exists(folder))
+            else if (!Path.Exists(folder))
             {
                 // A folder on a drive that isn't there now, or on the network, may come back.
                 var away = folder.StartsWith(@"\\") ? "it is a network folder that can't be reached now"

@@ -30,6 +30,18 @@ public class TuneupsTests
         Assert.Single(EnvironmentRepair.FindIssues(EnvScope.User, "PSModulePath", $"{kept};{gone}"));
     }
 
+    [Fact]
+    public void FileEntriesThatExistAreNotOffered()
+    {
+        var dir = TestData.NewDir();
+        string jar = Path.Combine(dir, "lib.jar"), gone = Path.Combine(dir, "gone.jar");
+        File.WriteAllText(jar, "");
+
+        var issues = EnvironmentRepair.FindIssues(EnvScope.User, "CLASSPATH", $"{jar};{gone}");
+
+        Assert.Equal(gone, Assert.Single(issues).Entry);
+    }
+
     private const string EnumDrivers = """
         Microsoft PnP Utility
 
