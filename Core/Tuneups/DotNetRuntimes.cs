@@ -10,7 +10,7 @@ public sealed class RuntimeMajor
     public int Major { get; init; }
     public long Bytes { get; init; }
     public string SizeText => Format.Bytes(Bytes);
-    /// <summary>No installed program names it.</summary>
+    /// <summary>Neither this app nor any installed program uses it.</summary>
     public bool Unused { get; init; }
     /// <summary>Microsoft no longer updates it.</summary>
     public bool Unsupported { get; init; }
@@ -57,7 +57,8 @@ public static class DotNetRuntimes
             if (MajorOf(Path.GetFileName(dir)) is { } major)
                 bytes[major] = bytes.GetValueOrDefault(major) + Tree.Measure(dir, token).Bytes;
 
-        var users = new Dictionary<int, SortedSet<string>>();
+        // This app runs on its own major: without it, it couldn't start again.
+        var users = new Dictionary<int, SortedSet<string>> { [Environment.Version.Major] = ["Prunable"] };
         var folders = new Dictionary<string, HashSet<int>>(StringComparer.OrdinalIgnoreCase);
         foreach (var program in programs)
         {

@@ -119,4 +119,19 @@ public class TuneupsTests
         Assert.Equal((false, "Used by Contoso App.", 2000L), (eight.Unused, eight.UsedByText, eight.Bytes));
         Assert.Equal(["Microsoft .NET Runtime - 8.0.10 (x64)"], eight.ToRemove.Select(p => p.Name));
     }
+
+    [Fact]
+    public void TheRuntimeThisAppRunsOnIsNotOffered()
+    {
+        var root = TestData.NewDir();
+        var version = $"{Environment.Version.Major}.0.1";
+        var dir = Path.Combine(root, "dotnet", "shared", "Microsoft.NETCore.App", version);
+        Directory.CreateDirectory(dir);
+        File.WriteAllBytes(Path.Combine(dir, "coreclr.dll"), new byte[1000]);
+        var programs = new List<InstalledProgram> { new() { Name = $"Microsoft .NET Runtime - {version} (x64)" } };
+
+        var runtime = Assert.Single(DotNetRuntimes.Scan([root], programs, new Progress<string>(), default));
+
+        Assert.Equal((false, "Used by Prunable.", false), (runtime.Unused, runtime.UsedByText, runtime.HasAction));
+    }
 }
