@@ -13,7 +13,7 @@ public static class BuildOutputs
         {
             var outputs = OutputsOf(entries.OfType<FileInfo>().Select(f => f.Name));
             foreach (var dir in entries.OfType<DirectoryInfo>())
-                if (outputs.Contains(dir.Name) && !dir.Attributes.HasFlag(FileAttributes.ReparsePoint))
+                if (outputs.Contains(dir.Name) && !Tree.IsLink(dir))
                     found.Add(dir.FullName);
         },
         // Never into build output (so nothing found lies inside another), nor into version

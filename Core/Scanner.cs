@@ -74,10 +74,14 @@ internal static class Tree
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or SecurityException) { continue; }
             each(dir, entries);
             foreach (var sub in entries.OfType<DirectoryInfo>())
-                if (!sub.Attributes.HasFlag(FileAttributes.ReparsePoint) && (enter?.Invoke(sub) ?? true))
+                if (!IsLink(sub) && (enter?.Invoke(sub) ?? true))
                     stack.Push(sub);
         }
     }
+
+    /// <summary>A symbolic link or junction; a cloud placeholder folder is a reparse point too, but no link.</summary>
+    public static bool IsLink(FileSystemInfo entry) =>
+        entry.Attributes.HasFlag(FileAttributes.ReparsePoint) && entry.LinkTarget != null;
 
     /// <summary>The bytes a file takes on this PC.</summary>
     public static long Length(FileInfo file) => (file.Attributes & NotLocal) != 0 ? 0 : file.Length;
