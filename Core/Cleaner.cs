@@ -24,6 +24,8 @@ public sealed class CleanReport
     public int ItemsSkipped { get; set; }
     public int Errors { get; set; }
     public bool Cancelled { get; set; }
+    /// <summary>The rules that had items cleaned, not skipped.</summary>
+    public HashSet<Rule> RulesCleaned { get; } = new();
 }
 
 public sealed record CleanProgress(string Text, double Fraction);
@@ -61,6 +63,7 @@ public static class Cleaner
             {
                 var recycle = WillRecycle(item, options);
                 foreach (var target in item.Targets) Clean(item, target, recycle, log, report);
+                report.RulesCleaned.Add(item.Rule);
                 log.Write($"Freed {Format.Bytes(report.BytesFreed - freed)} from {name}" +
                           (report.BytesRecycled > recycled ? $"; moved {Format.Bytes(report.BytesRecycled - recycled)} to the Recycle Bin" : "") +
                           (report.FilesSkipped > left ? $"; {report.FilesSkipped - left} files in use were left" : "") + ".");

@@ -31,7 +31,7 @@ public static class AutoMaintenance
             using var log = new CleanLog("auto");
             var report = Cleaner.Run(items, new CleanOptions(), log, null, CancellationToken.None);
             Pro.Current.RecordFreed(report.BytesFreed);
-            var categories = items.Select(i => i.Rule).Distinct().Count();
+            var categories = report.RulesCleaned.Count;
             summary = $"Freed {Format.Bytes(report.BytesFreed)} from {categories} Safe categor{(categories == 1 ? "y" : "ies")}." +
                       (report.Errors > 0 ? " Some items had problems; the log lists them." : "");
         }
