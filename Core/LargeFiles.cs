@@ -3,7 +3,6 @@ namespace DiskCleaner.Core;
 /// <summary>A large file or folder, as its row shows it.</summary>
 public sealed record LargeEntry(string Path, long Bytes)
 {
-    public string Name => System.IO.Path.GetFileName(Path) is { Length: > 0 } name ? name : Path;
     public string SizeText => Format.Bytes(Bytes);
 }
 

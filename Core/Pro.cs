@@ -27,7 +27,6 @@ public sealed class Pro : Observable
         public string? LicensedTo { get; set; }
         public DateTime? Validated { get; set; }
         public string? Problem { get; set; }
-        public DateTime? TrialStart { get; set; }
         public DateTime? TrialEnds { get; set; }
         public long TrialFreedBytes { get; set; }
         public bool SummaryShown { get; set; }
@@ -137,7 +136,6 @@ public sealed class Pro : Observable
         if (r!.Ok == false)
             return r.Error == "trial_used" ? TrialUsed : "The licence service didn't grant a trial for this PC.";
         if (r.Ends is not { } ends) return WebService.BadAnswer(Service);
-        _s.TrialStart = DateTime.UtcNow;
         _s.TrialEnds = ends.ToUniversalTime();
         return Saved(null);
     }

@@ -15,7 +15,6 @@ public sealed class GoogleDriveInfo
     public long CacheBytes { get; init; }
 
     public string CacheText => $"{Format.Bytes(CacheBytes)} cached in {CachePath}";
-    public string LimitText => GoogleDrive.Describe(LimitKb);
 }
 
 /// <summary>Google Drive for desktop's cache limit, read from and written to its settings in the registry.</summary>

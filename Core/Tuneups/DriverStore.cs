@@ -24,7 +24,6 @@ public sealed class DriverPackage : Observable
     public string PublishedName { get; init; } = "";
     public string OriginalName { get; init; } = "";
     public string Provider { get; init; } = "";
-    public string ClassName { get; init; } = "";
     public Version? Version { get; init; }
     public DateTime? Date { get; init; }
     public string VersionText => $"{Version}{(Date is { } d ? $" ({d:yyyy-MM-dd})" : "")}";
@@ -100,7 +99,6 @@ public static class DriverStore
                 PublishedName = b["published name"],
                 OriginalName = b.GetValueOrDefault("original name", ""),
                 Provider = b.GetValueOrDefault("provider name", ""),
-                ClassName = b.GetValueOrDefault("class name", ""),
                 Version = Version.TryParse(parts.LastOrDefault(), out var v) ? v : null,
                 Date = DateTime.TryParseExact(date, "MM/dd/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
                        || DateTime.TryParse(date, out d) ? d : null,

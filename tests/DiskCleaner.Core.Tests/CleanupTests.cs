@@ -85,7 +85,7 @@ public class CleanupTests
         Assert.Equal("200 MB", files[0].SizeText);
         // Largest first: a and a\b hold the big file, c the smaller one; the root itself isn't listed.
         Assert.Equal([200L << 20, 200L << 20, (200L << 20) - 1], folders.Select(f => f.Bytes));
-        Assert.Equal("c", folders[2].Name);
+        Assert.Equal(Path.Combine(dir, "c"), folders[2].Path);
     }
 
     [Fact]

@@ -80,8 +80,8 @@ public class TuneupsTests
 
         Assert.Equal(["oem3.inf", "oem12.inf", "oem20.inf"], packages.Select(p => p.PublishedName));
         var first = packages[0];
-        Assert.Equal(("nvhda.inf", "NVIDIA Corporation", "Sound, video and game controllers", "1.3.38.60 (2021-03-11)"),
-            (first.OriginalName, first.Provider, first.ClassName, first.VersionText));
+        Assert.Equal(("nvhda.inf", "NVIDIA Corporation", "1.3.38.60 (2021-03-11)"),
+            (first.OriginalName, first.Provider, first.VersionText));
         Assert.Equal(superseded, string.Join(",", packages.Where(p => p.Superseded && p.IsSelected).Select(p => p.PublishedName)));
     }
 
