@@ -167,7 +167,7 @@ public static class LeftoverScanner
             case RegistryKey:
                 var backup = Path.Combine(Env.DataDir, "backups", "registry", $"{DateTime.Now:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}.reg");
                 Directory.CreateDirectory(Path.GetDirectoryName(backup)!);
-                if (Tools.Run("reg.exe", $"export \"{path}\" \"{backup}\" /y /reg:64").Code != 0)
+                if (Tool.Run("reg.exe", "export", path, backup, "/y", "/reg:64").Code != 0)
                     return $"Couldn't back up the registry settings {path}, so they were kept.";
                 Tools.DeleteKey(path);
                 Tools.Record(RegistryKind, $"Removed leftover registry settings {path} ({reason})", ("key", path), ("backup", backup));

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text;
 using DiskCleaner.Core.Startup;
 using Microsoft.Win32;
@@ -8,26 +7,12 @@ namespace DiskCleaner.Core.Programs;
 /// <summary>The Windows tools and registry access the Programs part shares.</summary>
 internal static class Tools
 {
-    /// <summary>Runs a console tool without a window; cancelling stops only the wait.</summary>
-    public static (int Code, string Output) Run(string file, string args, CancellationToken token = default)
-    {
-        using var process = Process.Start(new ProcessStartInfo(file, args)
-        {
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            RedirectStandardOutput = true,
-            StandardOutputEncoding = Encoding.UTF8,
-        })!;
-        var output = process.StandardOutput.ReadToEndAsync(token).GetAwaiter().GetResult();
-        process.WaitForExit();
-        return (process.ExitCode, output);
-    }
-
-    /// <summary>Runs a PowerShell script (passed encoded, so nothing needs quoting) and returns its output.</summary>
-    public static string PowerShell(string script, CancellationToken token = default) =>
-        Run("powershell.exe", "-NoProfile -NonInteractive -ExecutionPolicy Bypass -EncodedCommand " +
-            Convert.ToBase64String(Encoding.Unicode.GetBytes("[Console]::OutputEncoding = [Text.Encoding]::UTF8\n" + script)),
-            token).Output;
+    /// <summary>Runs a PowerShell script (passed encoded, so nothing needs quoting) and returns its output.
+    /// Without progress records, which an encoded command writes to its error output, after the script's own.</summary>
+    public static string PowerShell(string script) =>
+        Tool.Run("powershell.exe", "-NoProfile", "-NonInteractive", "-ExecutionPolicy", "Bypass", "-EncodedCommand",
+            Convert.ToBase64String(Encoding.Unicode.GetBytes(
+                "$ProgressPreference = 'SilentlyContinue'\n[Console]::OutputEncoding = [Text.Encoding]::UTF8\n" + script))).Output;
 
     public static void Record(string kind, string text, params (string Key, string? Value)[] data)
     {

@@ -22,7 +22,7 @@ public static class Uninstaller
         CancellationToken token, bool deprovision)
     {
         var result = program.IsStore
-            ? RemoveStoreApp(program, progress, token, deprovision)
+            ? RemoveStoreApp(program, progress, deprovision)
             : RunUninstaller(program, quiet, progress, token);
         if (result.Removed)
             Tools.Record(UninstallKind, "Uninstalled " + program.Title, ("name", program.Title),
@@ -30,7 +30,7 @@ public static class Uninstaller
         return result;
     }
 
-    private static UninstallResult RemoveStoreApp(InstalledProgram p, IProgress<string> progress, CancellationToken token, bool deprovision)
+    private static UninstallResult RemoveStoreApp(InstalledProgram p, IProgress<string> progress, bool deprovision)
     {
         progress.Report($"Removing {p.Title}…");
         var name = $"'{p.Name}'";
@@ -40,7 +40,7 @@ public static class Uninstaller
                 ? $"try {{ Get-AppxProvisionedPackage -Online | Where-Object DisplayName -eq {name} | Remove-AppxProvisionedPackage -Online -ErrorAction Stop | Out-Null }} catch {{ 'New user accounts may still get it: ' + $_.Exception.Message }}\n"
                 : "")
             + $"if (Get-AppxPackage -Name {name}) {{ 'Installed' }} else {{ 'Gone' }}";
-        var lines = Tools.PowerShell(script, token).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var lines = Tools.PowerShell(script).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         var removed = lines.LastOrDefault() == "Gone";
         var problems = string.Join(" ", lines.SkipLast(1));
         return new UninstallResult
@@ -115,7 +115,7 @@ public static class Uninstaller
                 message = $"Undone: {place} is open, so you can reinstall {name} from there.";
                 break;
             case LeftoverScanner.RegistryKind:
-                if (Tools.Run("reg.exe", $"import \"{data["backup"]}\" /reg:64").Code != 0)
+                if (Tool.Run("reg.exe", "import", data["backup"], "/reg:64").Code != 0)
                     return $"Couldn't put back the registry settings {data["key"]}; the backup is still at {data["backup"]}.";
                 message = $"Undone: put back the registry settings {data["key"]}.";
                 break;
