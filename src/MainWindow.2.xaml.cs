@@ -43,6 +43,9 @@ public partial class MainWindow : Window
         RuleList.ItemsSource = _view;
 
         _state.RefreshDrives();
+        // Each refill clears LargeRoots and with it the folder choice: the first folder is chosen again.
+        _state.LargeRoots.CollectionChanged += (_, _) =>
+            Dispatcher.BeginInvoke(() => { if (LargeRoot.SelectedIndex < 0) LargeRoot.SelectedIndex = 0; });
         InitMemory();
         InitStartup();
         InitPrograms();
