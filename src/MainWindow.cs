@@ -143,8 +143,8 @@ public partial class MainWindow
         var leftovers = new List<Leftover>();
         try
         {
-            // Cancellation is only checked between apps, so Stop lets the current uninstall
-            // finish, as the overlay text says.
+            // Cancellation is checked between apps; during one, Stop ends only the wait (Uninstaller.Run
+            // throws), so the current uninstaller still finishes, as the overlay text says.
             for (var i = 0; i < chosen.Count && !token.IsCancellationRequested; i++)
             {
                 var p = chosen[i];
@@ -172,6 +172,11 @@ public partial class MainWindow
                     notRemoved.Add(p.Name + ": " + result.Message);
                 }
             }
+        }
+        catch (OperationCanceledException)
+        {
+            // The apps removed so far still get their summary, leftovers and reload below.
+            notRemoved.Add("Stopped waiting. If an uninstaller is still open, let it finish.");
         }
         finally
         {
