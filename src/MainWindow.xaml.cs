@@ -32,7 +32,8 @@ public partial class MainWindow : Window
         // always be hidden, even without hideAllowed.
         void Add(string key, string section, string title, string description, string why,
                  long bytes, string tagText, HealthStatus tag, string action,
-                 Func<Task> run, bool countsTotal, double? priority = null, bool hideAllowed = false)
+                 Func<Task> run, bool countsTotal, double? priority = null, bool hideAllowed = false,
+                 bool removesWhenDone = false)
             => list.Add(new Recommendation
             {
                 Key = key, Section = section, SectionOrder = Order(section), Title = title, Why = description, After = why,
@@ -40,7 +41,7 @@ public partial class MainWindow : Window
                 PillText = tagText, PillStatus = tag, ActionText = action, Act = run,
                 CountsTowardTotal = countsTotal, Rank = priority ?? Math.Max(bytes, (int)tag * 1000),
                 CanHide = hideAllowed || key.StartsWith("health."),
-                Hidden = hidden.Contains(key)
+                Hidden = hidden.Contains(key), RemovesWhenDone = removesWhenDone
             });
 
         // --- Free up space: clean the disk ---------------------------------
@@ -58,7 +59,7 @@ public partial class MainWindow : Window
                     "Nothing you'd notice: all of it is rebuilt automatically when needed.",
                     safeBytes, "Safe", HealthStatus.Safe, "Review and clean…",
                     () => ReviewAndClean(safe.SelectMany(r => r.Items).ToList()), true,
-                    hideAllowed: true);
+                    hideAllowed: true, removesWhenDone: true);
 
             // Each side-effect rule gets its own recommendation, but only at 1 GiB (1L << 30
             // bytes) or more.
@@ -66,7 +67,7 @@ public partial class MainWindow : Window
                 Add($"space.rule.{rule.Id}", Space, rule.Title, rule.What,
                     "Afterwards: " + rule.After,
                     rule.TotalBytes, "Side effect", HealthStatus.Attention, "Review and clean…",
-                    () => ReviewAndClean(rule.Items), true, hideAllowed: true);
+                    () => ReviewAndClean(rule.Items), true, hideAllowed: true, removesWhenDone: true);
 
             var oldBuilds = _rules.FirstOrDefault(r => r.Id == "dev.buildoutputs");
             if (oldBuilds is not null)
@@ -95,7 +96,7 @@ public partial class MainWindow : Window
                                     .Select(i => $"{i.Label} ({i.SizeText})"), 3),
                         "Afterwards: " + oldBuilds.After,
                         staleBytes, "Ask first", HealthStatus.Notice, "Review…",
-                        () => ReviewAndClean(stale), true, hideAllowed: true);
+                        () => ReviewAndClean(stale), true, hideAllowed: true, removesWhenDone: true);
             }
         }
 
@@ -165,7 +166,8 @@ public partial class MainWindow : Window
                     "Older versions of drivers whose newer version is installed; no device uses them.",
                     "Nothing you'd notice. Each is backed up first and can be put back from the change list.",
                     oldDrivers.Sum(d => d.Bytes), "Safe", HealthStatus.Safe, "Review…",
-                    () => ReviewAndClean(_tuneups.OldDrivers.Select(d => d.ToItem()).ToList()), true, hideAllowed: true);
+                    () => ReviewAndClean(_tuneups.OldDrivers.Select(d => d.ToItem()).ToList()), true, hideAllowed: true,
+                    removesWhenDone: true);
 
             // Only environment problems that are selected count as fixable. Repeated entries are
             // always counted. When both are zero, the item is skipped.
@@ -187,7 +189,8 @@ public partial class MainWindow : Window
                     "A program that needs it later offers to install it again.",
                     r.Bytes, r.Unsupported ? "No longer updated" : "Unused",
                     r.Unsupported ? HealthStatus.Attention : HealthStatus.Tip,
-                    "Uninstall…", () => RemoveRuntime(r), true, hideAllowed: true, priority: 100 + r.Bytes / 1e9);
+                    "Uninstall…", () => RemoveRuntime(r), true, hideAllowed: true, priority: 100 + r.Bytes / 1e9,
+                    removesWhenDone: true);
 
             // Offered only when automatic maintenance is off, Pro is unlocked, and this process
             // runs from the installed copy.
