@@ -82,11 +82,12 @@ public partial class MainWindow : Window
                 var stalePaths = stale.Select(i => i.Targets[0].Path.TrimEnd('\\') + "\\").ToList();
                 // Bytes of "dev.rusttrim" items that sit inside a stale build folder would
                 // otherwise be counted twice in the total. The summary subtracts this amount. It
-                // is 0 when either rule is missing.
-                _recommendOverlap = _rules.FirstOrDefault(r => r.Id == "dev.rusttrim")?.Items
-                    .Where(i => stalePaths.Any(p =>
-                        i.Targets[0].Path.TrimEnd('\\').StartsWith(p, StringComparison.OrdinalIgnoreCase)))
-                    .Sum(i => i.Bytes) ?? 0;
+                // stays 0 unless both the old-builds item below and the Rust trimming item are offered.
+                if (staleBytes >= 1L << 30 && list.Any(r => r.Key == "space.rule.dev.rusttrim"))
+                    _recommendOverlap = _rules.FirstOrDefault(r => r.Id == "dev.rusttrim")?.Items
+                        .Where(i => stalePaths.Any(p =>
+                            i.Targets[0].Path.TrimEnd('\\').StartsWith(p, StringComparison.OrdinalIgnoreCase)))
+                        .Sum(i => i.Bytes) ?? 0;
                 // The old-builds item needs at least 1 GiB of stale folders.
                 if (staleBytes >= 1L << 30)
                     Add("space.oldbuilds", Space,
