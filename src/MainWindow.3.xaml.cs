@@ -90,7 +90,7 @@ public partial class MainWindow : Window
         _state.OverlayText = "Recording what it has installed…";
         _state.OverlayProgress = 0;
 
-        UninstallResult result;
+        UninstallResult result = new();
         // Stays null unless the program was actually removed and no exception occurred; the code
         // below uses null to show only the plain result message and reload the list.
         List<Leftover>? leftovers = null;
@@ -126,7 +126,10 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            result = new UninstallResult { Message = "Uninstall failed: " + ex.Message };
+            // A removal that already happened stays reported as done when only the leftover search fails.
+            result = result.Removed
+                ? new UninstallResult { Removed = true, Message = result.Message + " Looking for leftovers failed: " + ex.Message }
+                : new UninstallResult { Message = "Uninstall failed: " + ex.Message };
         }
         finally
         {
