@@ -370,7 +370,7 @@ public partial class MainWindow : Window
 
         // True only when Control is the sole modifier held, so Ctrl+Shift+F and the like are left
         // alone.
-        var ttl = System.Windows.Input.Keyboard.Modifiers is System.Windows.Input.ModifierKeys.Control;
+        var ctrlOnly = System.Windows.Input.Keyboard.Modifiers is System.Windows.Input.ModifierKeys.Control;
 
         // F5, browser-style — it's what anyone types.
         if (e.Key == System.Windows.Input.Key.F5 &&
@@ -379,7 +379,7 @@ public partial class MainWindow : Window
             ScanCurrentTab();
             e.Handled = true;
         }
-        else if (ttl && e.Key == System.Windows.Input.Key.F)
+        else if (ctrlOnly && e.Key == System.Windows.Input.Key.F)
         {
             Tabs.SelectedItem = ProgramsTab;
             // The search box is focused only after the tab switch has rendered it.
@@ -390,7 +390,7 @@ public partial class MainWindow : Window
             });
             e.Handled = true;
         }
-        else if (ttl && e.Key >= System.Windows.Input.Key.D1 && e.Key <= System.Windows.Input.Key.D9)
+        else if (ctrlOnly && e.Key >= System.Windows.Input.Key.D1 && e.Key <= System.Windows.Input.Key.D9)
         {
             // Ctrl+1 maps to index 0; keys past the last tab are swallowed without changing the
             // tab.

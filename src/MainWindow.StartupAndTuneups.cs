@@ -278,7 +278,7 @@ public partial class MainWindow : Window
         }
         for (var hour = 0; hour < 24; hour++)
         {
-            // Item index equals the hour from 0 to 23, which line 250 relies on.
+            // Item index equals the hour from 0 to 23, which the SelectedIndex of AutoHour below relies on.
             AutoHour.Items.Add(new ComboBoxItem { Content = $"{hour:00}:00", Tag = hour });
         }
         var settings = MaintenanceSettings.Load();
@@ -430,8 +430,7 @@ public partial class MainWindow : Window
 
     private void UpdateTuneupButtons()
     {
-        // Counts ticks across EnvIssues, which is separate from the EnvProblems and EnvRepeats
-        // lists filled above.
+        // Counts ticks across EnvIssues, the EnvProblems and EnvRepeats lists together.
         var envTicked = _tuneups.EnvIssues.Count(i => i.IsSelected);
         var driversTicked = _tuneups.OldDrivers.Count(d => d.IsSelected);
         EnvApplyButton.IsEnabled = envTicked > 0;
