@@ -27,19 +27,19 @@ public partial class MainWindow : Window
         _recommendOverlap = 0;
         var list = new List<Recommendation>();
 
-        // The default priority is the larger of the byte count and the tag weight, so a 0-byte
+        // The default priority is the larger of the byte count and the status weight, so a 0-byte
         // Attention item (weight above 1000) still outranks tiny space items. Health keys can
         // always be hidden, even without hideAllowed.
-        void Add(string key, string section, string title, string description, string why,
-                 long bytes, string tagText, HealthStatus tag, string action,
+        void Add(string key, string section, string title, string why, string after,
+                 long bytes, string pillText, HealthStatus pillStatus, string action,
                  Func<Task> run, bool countsTotal, double? priority = null, bool hideAllowed = false,
                  bool removesWhenDone = false)
             => list.Add(new Recommendation
             {
-                Key = key, Section = section, SectionOrder = Order(section), Title = title, Why = description, After = why,
+                Key = key, Section = section, SectionOrder = Order(section), Title = title, Why = why, After = after,
                 Bytes = bytes,
-                PillText = tagText, PillStatus = tag, ActionText = action, Act = run,
-                CountsTowardTotal = countsTotal, Rank = priority ?? Math.Max(bytes, (int)tag * 1000),
+                PillText = pillText, PillStatus = pillStatus, ActionText = action, Act = run,
+                CountsTowardTotal = countsTotal, Rank = priority ?? Math.Max(bytes, (int)pillStatus * 1000),
                 CanHide = hideAllowed || key.StartsWith("health."),
                 Hidden = hidden.Contains(key), RemovesWhenDone = removesWhenDone
             });
@@ -239,16 +239,16 @@ public partial class MainWindow : Window
         var shown = _recommend.Items.Where(r => !r.Hidden).ToList();
         // The overlap is subtracted only once, from shown, counted Space items. The result is
         // clamped at zero, so hiding one of the overlapping items cannot make the total negative.
-        long big = Math.Max(0, shown.Where(r => r.Section == Space && r.CountsTowardTotal).Sum(r => r.Bytes) - _recommendOverlap);
+        long freeable = Math.Max(0, shown.Where(r => r.Section == Space && r.CountsTowardTotal).Sum(r => r.Bytes) - _recommendOverlap);
         int issues = shown.Count(r => r.Section == Healthy);
         int hidden = _recommend.Items.Count(r => r.Hidden);
 
-        // With nothing freeable (big is 0 or less), the headline switches from a byte total to a
+        // With nothing freeable (freeable is 0 or less), the headline switches from a byte total to a
         // count of shown items.
         _recommend.Headline = shown.Count == 0
             ? "Nothing to recommend right now"
-            : big <= 0 ? $"{shown.Count} thing{(shown.Count == 1 ? "" : "s")} worth doing"
-                       : $"About {Format.Bytes(big)} can be freed";
+            : freeable <= 0 ? $"{shown.Count} thing{(shown.Count == 1 ? "" : "s")} worth doing"
+                       : $"About {Format.Bytes(freeable)} can be freed";
         _recommend.SubHeadline = shown.Count == 0
             ? (hidden > 0 ? "Everything left is hidden." : "This PC is in good shape for everything checked.")
             : $"{shown.Count} recommendation{(shown.Count == 1 ? "" : "s")}"
