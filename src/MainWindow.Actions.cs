@@ -151,7 +151,7 @@ public partial class MainWindow : Window
 
         // Leftovers that can't be selected are still listed in the message with their reasons, so
         // a clean result can explain what was kept and why.
-        if (leftovers.Where(l => l.CanSelect).ToList().Count == 0)
+        if (!leftovers.Any(l => l.CanSelect))
         {
             var details = leftovers.Count > 0
                 ? "\n\n" + string.Join("\n", leftovers.Select(l => "• " + l.Label + ": " + l.Reason))

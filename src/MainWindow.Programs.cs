@@ -27,8 +27,7 @@ public partial class MainWindow
             var progress = new Progress<string>(s => _programs.StatusText = s);
             // Both scans run off the UI thread and together. Progress<string> was created on the
             // UI thread, so status updates marshal back to it.
-            var listed = await Task.Run(() => (ProgramScanner.Scan(progress), StartupScanner.Scan()));
-            var (programs, startup) = listed;
+            var (programs, startup) = await Task.Run(() => (ProgramScanner.Scan(progress), StartupScanner.Scan()));
             _programs.Programs.Clear();
             foreach (var p in programs)
             {
@@ -63,7 +62,7 @@ public partial class MainWindow
                         Dispatcher.InvokeAsync(() => { p.Bytes = bytes; p.Measured = true; }), token);
                     _ = Dispatcher.InvokeAsync(() =>
                     {
-                        return _programs.StatusText = $"{toMeasure.Count} programs, {Format.Bytes(toMeasure.Sum(p => Math.Max(0L, p.Bytes)))} in total."
+                        _programs.StatusText = $"{toMeasure.Count} programs, {Format.Bytes(toMeasure.Sum(p => Math.Max(0L, p.Bytes)))} in total."
                             + (unused > 0 ? $" {unused} not used in 6+ months." : "")
                             + (Env.IsAdmin ? "" : " Not running as administrator: last-used dates are incomplete.");
                     });
