@@ -226,7 +226,7 @@ public sealed class DriveCard
 
     private readonly bool _low;
     public System.Windows.Media.Brush BarBrush =>
-        _low ? Palette.BandMeterAlert : Palette.BandMeter;
+        _low ? Palette.MeterAlert : Palette.Meter;
 
     public override string ToString() => $"{Name} {Label}: {FreeText}";
 }
