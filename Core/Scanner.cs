@@ -56,7 +56,7 @@ internal static class Tree
 {
     // Cloud files that are online only take no space here.
     private const FileAttributes NotLocal =
-        FileAttributes.Offline | (FileAttributes)0x40000 | (FileAttributes)0x400000;
+        FileAttributes.Offline | (FileAttributes)0x40000 | Cloud.CloudFiles.RecallOnDataAccess;
 
     /// <summary>Hands the entries of root and of each folder under it to each, parents before
     /// their contents. Links are listed but never followed; folders it can't read are passed

@@ -49,12 +49,12 @@ public sealed class MemoryState : Observable
         CommitText = Format.Bytes(s.CommitUsed) + " of " + Format.Bytes(s.CommitLimit);
         CommitRatio = s.CommitRatio;
         // Commit above 90% is critical and 75% tight; RamRatio does not affect the colour.
-        CommitBrush = s.CommitRatio >= 0.90 ? Critical : s.CommitRatio >= 0.75 ? Tight : Ok;
+        CommitBrush = s.CommitRatio >= MemoryMonitor.CommitCritical ? Critical : s.CommitRatio >= MemoryMonitor.CommitTight ? Tight : Ok;
         PageFileText = Format.Bytes(s.PageFile);
 
         // Pressure means commit at least 75% or RAM at least 90%; high paging without it is
         // treated as file reads.
-        bool memoryPressured = s.CommitRatio >= 0.75 || s.RamRatio >= 0.90;
+        bool memoryPressured = s.CommitRatio >= MemoryMonitor.CommitTight || s.RamRatio >= MemoryMonitor.RamFull;
         if (s.PagesPerSec is double pps)
         {
             // Example: 1200 pages a second reads "Busy" under pressure but "Busy reading files"

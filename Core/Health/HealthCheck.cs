@@ -166,7 +166,7 @@ public static class HealthCheck
     /// <summary>The Memory page's thresholds: commit at 90% of its limit is a problem, at 75% a warning.</summary>
     internal static HealthItem Memory(MemorySnapshot s)
     {
-        var status = s.CommitRatio >= 0.90 ? Problem : s.CommitRatio >= 0.75 ? Warning : Good;
+        var status = s.CommitRatio >= MemoryMonitor.CommitCritical ? Problem : s.CommitRatio >= MemoryMonitor.CommitTight ? Warning : Good;
         var figures = $"Programs have committed {Format.Bytes(s.CommitUsed)} of the {Format.Bytes(s.CommitLimit)} " +
                       $"Windows can hand out ({s.CommitRatio * 100:0}%).";
         return status == Good

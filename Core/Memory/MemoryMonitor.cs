@@ -9,7 +9,7 @@ namespace DiskCleaner.Core.Memory;
 public sealed class MemoryMonitor : IDisposable
 {
     // The page's own thresholds (MemoryState): commit at 90% is critical and at 75% tight; RAM at 90% is full.
-    internal const double CommitCritical = 0.90, CommitTight = 0.75, RamFull = 0.90;
+    public const double CommitCritical = 0.90, CommitTight = 0.75, RamFull = 0.90;
     // An app holding a quarter of the RAM is worth naming.
     internal const double LargeShare = 0.25;
 
