@@ -54,9 +54,8 @@ namespace DiskCleaner
                     .OpenSubKey(@"Software\Microsoft\Accessibility");
                 // Only a DWORD from 100 to 225 is used; anything else means 1.0. For example, 150
                 // gives 1.5, so body text becomes 19.5 px.
-                double f = key?.GetValue("TextScaleFactor") is int p && p is >= 100 and <= 225
+                return key?.GetValue("TextScaleFactor") is int p && p is >= 100 and <= 225
                     ? p / 100d : 1;
-                return f;
             }
             catch { return 1; }
         }
